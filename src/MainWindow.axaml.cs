@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using DorviRix.Launcher.ViewModels;
 
 namespace DorviRix.Launcher.Views;
@@ -11,6 +12,12 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        // Button marks pointer presses handled before the XAML's bubbling handlers see them.
+        foreach (var button in this.GetLogicalDescendants().OfType<Button>().Where(button => button.Tag is string))
+        {
+            button.AddHandler(PointerPressedEvent, OnShowPasswordPressed, RoutingStrategies.Tunnel);
+            button.AddHandler(PointerReleasedEvent, OnShowPasswordReleased, RoutingStrategies.Tunnel);
+        }
     }
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
