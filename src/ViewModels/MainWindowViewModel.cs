@@ -27,10 +27,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool _isLoggedIn;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowMonogram))]
-    private bool _showSkin;
-
-    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowSkin), nameof(ShowMonogram))]
     private Bitmap? _headImage;
 
     [ObservableProperty]
@@ -60,6 +57,8 @@ public partial class MainWindowViewModel : ObservableObject
     public string RamSummary { get; }
 
     public bool ShowLoginPanel => !IsLoggedIn;
+
+    public bool ShowSkin => HeadImage is not null;
 
     public bool ShowMonogram => !ShowSkin;
 
@@ -186,7 +185,6 @@ public partial class MainWindowViewModel : ObservableObject
         ProfileStatus = profile.Status;
         Monogram = profile.Username[..1].ToUpperInvariant();
         HeadImage = profile.HeadUrl is { Length: > 0 } url ? new Bitmap(new MemoryStream(await _site.GetBytesAsync(url))) : null;
-        ShowSkin = HeadImage is not null;
         IsLoggedIn = true;
         StatusMessage = $"Привет, {Username}!";
     }
